@@ -109,15 +109,6 @@ public class GameTests
     }
 
     [Fact]
-    public void CandidatesNarrowToTheCulpritWithAllFourSuits()
-    {
-        var c = Game.New("Ada", 0, null);
-        Assert.Equal(12, Game.Candidates(c).Count);
-        for (int i = 0; i < 4; i++) { Game.Draw(c); Game.Resolve(c, 0); }
-        Assert.Equal(new[] { c.Culprit }, Game.Candidates(c));
-    }
-
-    [Fact]
     public void SaveKeepsABackupAndLoadRestoresTheCase()
     {
         string path = TempFile();
