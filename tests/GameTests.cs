@@ -47,7 +47,7 @@ public class GameTests
     {
         var rule = new Regex(@"^2d6: ([1-6]) \+ ([1-6]) \+ ([02]) = (\d+)\. .*Time used: ([123])\.$");
         var seen = new HashSet<int>();
-        for (int i = 0; i < 600 && seen.Count < 3; i++)
+        for (int i = 0; i < 400; i++)
         {
             var c = Game.New("Ada", 1, null); int approach = i % 3;
             Game.Draw(c); int card = c.Pending;
