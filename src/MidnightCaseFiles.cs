@@ -147,13 +147,13 @@ public static class Game
         // the wording. The clue always states the culprit's true value. Validate regenerates this
         // text, so editing these tables makes existing saves fail to load.
         int attribute = card / 10, rank = card % 10; string value = c.Suspects[c.Culprit].Traits[attribute];
-        string[][] direct = {
+        string[][] sources = {
           new[]{"A private letter","A bank inquiry","An intercepted note","A diary entry","A solicitor's memo","A recorded conversation","A torn telegram","A signed agreement","An appointment book","A sealed statement"},
           new[]{"The entry register","A door attendant","An access audit","A recovered envelope","The porter","A reception record","A security report","An inventory sheet","The caretaker's log","A checkpoint record"},
           new[]{"A snag on a latch","A mark on a chair","A fragment beneath a table","A thread on the window","A scrap in the corridor","A trace on a handle","A fragment in a drawer","A sample from a railing","A fiber on a seal","A scrap beside the evidence"},
           new[]{"A stopped clock and witness","A switchboard record","A delivery receipt","A guard's log","A time-stamped photograph","A telephone record","A maintenance report","Two independent witnesses","A dated recording","A verified timeline"}};
         string[] links = {" establishes the responsible person's motive as "," confirms the responsible person used "," links the responsible person's clothing to "," places the responsible person's action "};
-        return new Evidence { Card = card, Attribute = attribute, Value = value, Text = direct[attribute][rank] + links[attribute] + value + "." };
+        return new Evidence { Card = card, Attribute = attribute, Value = value, Text = sources[attribute][rank] + links[attribute] + value + "." };
     }
 
     public static void Draw(Case c)
@@ -185,8 +185,8 @@ public static class Game
         var ev = MakeEvidence(c, c.Pending); c.Clues.Add(ev); c.Pending = -1; c.Time = Math.Max(0, c.Time - spent);
         c.LastRoll = "2d6: " + d1 + " + " + d2 + " + " + bonus + " = " + total + ". " +
           (margin >= 0 ? "Clean success" : margin >= -2 ? "Success with a delay" : "Setback; the clue is recovered after extra work") + ". Time used: " + spent + ".";
-        string[] name = {"You examine the scene","You question the witnesses","You pursue a risky lead"};
-        c.Log.Add(name[approach] + ". " + c.LastRoll);
+        string[] narration = {"You examine the scene","You question the witnesses","You pursue a risky lead"};
+        c.Log.Add(narration[approach] + ". " + c.LastRoll);
         c.Log.Add(CardName(ev.Card) + ": " + ev.Text);
         if (c.Time == 0) c.Log.Add("The investigation deadline has arrived. Review the evidence and make your accusation.");
         return ev.Text;

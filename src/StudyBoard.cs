@@ -160,8 +160,8 @@ public sealed class StudyBoard:Panel{
         string face=card%10==0?"A":(card%10+1).ToString();
         string[] suits={"♥","♦","♣","♠"}; string suit=suits[card/10];
         // Suits 0 and 1 (hearts and diamonds) are drawn red.
-        Color red=card/10<2?Color.FromArgb(157,30,29):Color.FromArgb(29,28,26);
-        using(var brush=new SolidBrush(red))
+        Color suitColor=card/10<2?Color.FromArgb(157,30,29):Color.FromArgb(29,28,26);
+        using(var brush=new SolidBrush(suitColor))
         using(var f=new Font("Georgia",32,FontStyle.Bold,GraphicsUnit.Pixel))
         using(var s=new Font("Segoe UI Symbol",53,FontStyle.Regular,GraphicsUnit.Pixel))
         {
