@@ -239,7 +239,7 @@ This original prototype follows the card-and-dice mechanics discussed with Evnel
             layout.RowStyles.Add(new RowStyle(SizeType.Absolute,50));
             layout.Controls.Add(Label("Choose how to investigate this lead. Target: "+Game.Target(game.Pending)+". Your specialty adds +2. A setback costs time, but you still recover the clue.",11,White), 0, 0);
             ComboBox choice = new ComboBox { Dock=DockStyle.Top, DropDownStyle=ComboBoxStyle.DropDownList };
-            for (int i=0;i<3;i++) choice.Items.Add(Game.Skills[i]+(i==game.Specialty?" (+2 specialty)":" (+0)"));
+            for (int i=0;i<Game.Skills.Length;i++) choice.Items.Add(Game.Skills[i]+(i==game.Specialty?" (+2 specialty)":" (+0)"));
             choice.SelectedIndex = game.Specialty; layout.Controls.Add(choice, 0, 1);
             FlowLayoutPanel buttons=new FlowLayoutPanel{Dock=DockStyle.Fill};
             Button ok=Button("Roll 2d6",delegate{dialog.DialogResult=DialogResult.OK;}), cancel=Button("Cancel",delegate{dialog.DialogResult=DialogResult.Cancel;});
@@ -276,7 +276,7 @@ This original prototype follows the card-and-dice mechanics discussed with Evnel
         // NewCase and Open set it to -1 on purpose, which makes the list fall back to the
         // detective's specialty.
         int previousApproach=approach.SelectedIndex; approach.Items.Clear();
-        for (int i=0;i<3;i++) approach.Items.Add(Game.Skills[i]+(i==game.Specialty?" (+2 specialty)":" (+0)"));
+        for (int i=0;i<Game.Skills.Length;i++) approach.Items.Add(Game.Skills[i]+(i==game.Specialty?" (+2 specialty)":" (+0)"));
         approach.SelectedIndex=previousApproach<0?game.Specialty:previousApproach;
         status.Text=game.Status!=0?(game.Status==1?"CASE SOLVED\r\n":"CASE CLOSED — INCORRECT ACCUSATION\r\n")+Game.Solution(game) : game.Time==0?"Deadline reached. Review your evidence, then make your final accusation on the Suspects tab." : "Detective "+game.Detective+"\r\nSpecialty: "+Game.Skills[game.Specialty]+" +2\r\n\r\nCompare the evidence with the suspect dossiers. Matching attributes are leads, not proof on their own.";
         evidence.Text=game.Clues.Count==0 ? "No evidence collected yet.\r\n\r\nDraw a number card, choose your approach, and roll 2d6.\r\n\r\nHearts: motive\r\nDiamonds: access\r\nClubs: physical trace\r\nSpades: opportunity" : string.Join("\r\n\r\n", game.Clues.Select(delegate(Evidence e,int i){return (i+1)+". "+Game.CardName(e.Card)+"\r\n"+e.Text;}));
